@@ -1,0 +1,7 @@
+namespace Jalrinix.StandardWork.Exec.ExportExcel
+{
+    public class ExporeExcelAppService
+    {
+        public ExporeExcelAppService() { }
+    }
+}
