@@ -7,7 +7,7 @@ public static class WorkExecHelper
     /// <summary>
     /// 用户id解析
     /// </summary>
-    public static IList<Guid> ParseUserIds(string userIds)
+    public static IList<Guid> ParseUserIds(this string userIds)
     {
         if (userIds.IsNullOrWhiteSpace())
         {

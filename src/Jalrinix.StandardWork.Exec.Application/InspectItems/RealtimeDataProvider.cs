@@ -2,7 +2,6 @@ using System;
 using System.Threading.Tasks;
 using Jalrinix.DataOpening;
 using Jalrinix.StandardWork.Exec.InspectItem;
-using Jalrinix.StandardWork.WorkDesign.InspectItemRelateAlarms;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using Volo.Abp.DependencyInjection;

@@ -10,7 +10,6 @@ using Volo.Abp.Domain.Repositories;
 using Jalrinix.StandardWork.Exec.Result;
 using Jalrinix.AbpExtensions;
 using Jalrinix.AbpExtensions.ErrorCodes;
-using Jalrinix.StandardWork.Util.ErrorCodes;
 using Jalrinix.StandardWork.Exec.DeviceInspectResults;
 using Jalrinix.Utility.Date;
 using Jalrinix.StandardWork.Exec.InspectResults;
@@ -386,7 +385,7 @@ namespace Jalrinix.StandardWork.Exec.AppServices.DeviceInspectResults
 
                     taskResult.WorkTask = taskDto;
                 }
-                dto.CheckCount = inspectItemResultQuery.Count(x => x.Check == WorkResults.CheckStatus.Finished);
+                dto.CheckCount = inspectItemResultQuery.Count(x => x.Check == Exec.WorkResults.CheckStatus.Finished);
                 taskResult.HasNode = inspectResults.Any(x => x.InspectItemId == taskResult.InspectItemId);
 
                 dto.InspectItemResults.Add(taskResult);
@@ -428,10 +427,10 @@ namespace Jalrinix.StandardWork.Exec.AppServices.DeviceInspectResults
                     item.NoteCount = deviceStatistics.NoteCount;
                 }
                 var device = devices.FirstOrDefault(x => x.Id == item.Id);
-                var deviceItems = items.Where(x => x.InspectTime.Date.Equals(item.CreationTime));
+                var deviceItems = items.Where(x => x.InspectTime.Date.Equals(item.CreationTime.Date));
                 if (device != null && deviceItems != null)
                 {
-                    item.CheckCount = deviceItems.Where(x => x.Check == WorkResults.CheckStatus.Finished).Count();
+                    item.CheckCount = deviceItems.Where(x => x.Check == Exec.WorkResults.CheckStatus.Finished).Count();
                     item.MissItem = deviceItems.Where(x => x.Result.IsNullOrEmpty() && x.Status.IsNullOrEmpty()).Count();
                     item.NormalCount = item.InspectItemCount - item.AbnormalCount - item.MissItem;
                 }
@@ -553,7 +552,7 @@ namespace Jalrinix.StandardWork.Exec.AppServices.DeviceInspectResults
 
         [Authorize("WorkDesignWorkExec.Check")]
         [UnitOfWork]
-        public async Task CheckAsync(WorkResults.CheckInput input)
+        public async Task CheckAsync(Exec.WorkResults.CheckInput input)
         {
             if (input.WorkResultIdentity.Equals(Guid.Empty) || input.WorkId == null || input.WorkName.IsNullOrEmpty() || input.DeviceId == null || input.DeviceName.IsNullOrEmpty())
             {

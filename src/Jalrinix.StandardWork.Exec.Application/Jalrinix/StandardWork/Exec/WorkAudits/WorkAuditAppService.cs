@@ -10,7 +10,6 @@ using Jalrinix.StandardWork.WorkDesign.Works;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.Extensions.Logging;
 using Volo.Abp.Application.Dtos;
-using Volo.Abp.Auditing;
 using Volo.Abp.Threading;
 using Volo.Abp.Uow;
 using Volo.Abp.Users;
