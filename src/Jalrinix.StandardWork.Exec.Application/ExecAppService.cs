@@ -1,6 +1,5 @@
 using Jalrinix.AbpExtensions.AppUser;
 using Jalrinix.AbpExtensions.Users.Mapping;
-using Jalrinix.StandardWork.Exec.Error;
 using Jalrinix.StandardWork.Exec.Localization;
 using Jalrinix.StandardWork.WorkDesign;
 using Volo.Abp.Application.Services;

@@ -91,5 +91,6 @@ public class ExecApplicationAutoMapperProfile : Profile
 
         CreateMap<InspectItemResultRecord, InspectItemResultRecordDto>();
         CreateMap<DeviceResultStatistics, DeviceResultStatisticsDto>();
+        CreateMap<WorkResult, WorkResultSto>();
     }
 }

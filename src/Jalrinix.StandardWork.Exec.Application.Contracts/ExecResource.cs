@@ -1,0 +1,5 @@
+namespace Jalrinix.StandardWork.Exec.Localization;
+
+public class ExecResource
+{
+}
