@@ -183,7 +183,7 @@ namespace Volo.Abp.EntityFrameworkCore
         {
             if (typeof(IHasExtraProperties).IsAssignableFrom(typeof(TEntity)))
             {
-                modelBuilder.Entity<TEntity>().Property(x => ((IHasExtraProperties)x).ExtraProperties).HasConversion(
+                modelBuilder.Entity<TEntity>().Property<ExtraPropertyDictionary>(nameof(IHasExtraProperties.ExtraProperties)).HasConversion(
                     v => JsonConvert.SerializeObject(v),
                     v => JsonConvert.DeserializeObject<ExtraPropertyDictionary>(v) ?? new ExtraPropertyDictionary(),
                     new ValueComparer<ExtraPropertyDictionary>((a, b) => JsonConvert.SerializeObject(a) == JsonConvert.SerializeObject(b),
@@ -192,7 +192,7 @@ namespace Volo.Abp.EntityFrameworkCore
 
             if (typeof(IMultiTenant).IsAssignableFrom(typeof(TEntity)))
             {
-                modelBuilder.Entity<TEntity>().HasQueryFilter(e => !IsMultiTenantFilterEnabled || ((IMultiTenant)e).TenantId == CurrentTenantId);
+                modelBuilder.Entity<TEntity>().HasQueryFilter(e => !IsMultiTenantFilterEnabled || EF.Property<Guid?>(e, nameof(IMultiTenant.TenantId)) == CurrentTenantId);
             }
         }
 
@@ -242,7 +242,7 @@ namespace Volo.Abp.EntityFrameworkCore
 
     public static class AbpDbContextServiceCollectionExtensions
     {
-        public static IServiceCollection AddAbpDbContext<TDbContext>(this IServiceCollection services, Action<DbContextOptionsBuilder> optionsAction)
+        public static IServiceCollection AddAbpDbContext<TDbContext>(this IServiceCollection services, Action<IServiceProvider, DbContextOptionsBuilder> optionsAction)
             where TDbContext : DbContext, IEfCoreDbContext
         {
             services.AddDbContext<TDbContext>(optionsAction);
