@@ -7,6 +7,7 @@ using Jalrinix.StandIn;
 using Jalrinix.StandardWork.WorkDesign;
 using Microsoft.EntityFrameworkCore;
 using Volo.Abp.Application.Services;
+using Volo.Abp.AutoMapper;
 using Volo.Abp.Domain.Entities;
 using Volo.Abp.Domain.Repositories;
 using Volo.Abp.Domain.Repositories.EntityFrameworkCore;
@@ -90,6 +91,10 @@ namespace Jalrinix.StandardWork.WorkDesign
 {
     public class WorkDesignApplicationModule : AbpModule
     {
+        public override void ConfigureServices(ServiceConfigurationContext context)
+        {
+            Configure<AbpAutoMapperOptions>(options => options.AddMaps<WorkDesignApplicationModule>());
+        }
     }
 
     public class DataErrorDescriber

@@ -174,7 +174,7 @@ namespace Volo.Abp.EntityFrameworkCore
             base.OnModelCreating(modelBuilder);
             foreach (var entityType in modelBuilder.Model.GetEntityTypes().Where(t => t.BaseType == null).ToList())
             {
-                GetType().GetMethod(nameof(ConfigureBaseProperties), BindingFlags.Instance | BindingFlags.NonPublic)!
+                typeof(AbpDbContext<TDbContext>).GetMethod(nameof(ConfigureBaseProperties), BindingFlags.Instance | BindingFlags.NonPublic)!
                     .MakeGenericMethod(entityType.ClrType).Invoke(this, new object[] { modelBuilder });
             }
         }
