@@ -116,7 +116,7 @@ public class WorkResultTests : IClassFixture<ExecHost>
 
         var file = await Send(_client.PostAsJsonAsync("/api/app/work-result/work-result-export-excel", new { filter = code }));
         using var package = new ExcelPackage(new MemoryStream(Convert.FromBase64String(file!["content"]!.GetValue<string>())));
-        var sheet = package.Workbook.Worksheets[1];
+        var sheet = package.Workbook.Worksheets.First();
         Assert.Equal("编号", sheet.Cells[1, 1].Value);
         Assert.Equal(code, sheet.Cells[2, 1].Value);
         Assert.Equal("Pump room patrol", sheet.Cells[2, 2].Value);
