@@ -170,24 +170,10 @@ public class DeviceInspectDetailDto : CreationAuditedEntityDto<Guid>
     public List<InspectItemDetailDto> InspectItemDetails { get; set; } = new();
 }
 
-public class InspectItemDetailDto : EntityDto<Guid>
+public class InspectItemDetailDto : InspectItemDetailCreateDto
 {
+    public Guid Id { get; set; }
     public Guid? TenantId { get; set; }
-    public Guid? AssetId { get; set; }
-    public Guid InspectItemId { get; set; }
-    public string InspectItemName { get; set; }
-    public string UnitName { get; set; }
-    public string MaxLimit { get; set; }
-    public string MinLimit { get; set; }
-    public Guid? InspectGroupResultId { get; set; }
-    public double? Latitude { get; set; }
-    public double? Longitude { get; set; }
-    public string Value { get; set; }
-    public string Remark { get; set; }
-    public string RemarkImages { get; set; }
-    public string ForwardTo { get; set; }
-    public string Importance { get; set; }
-    public DateTime? InspectTime { get; set; }
 }
 
 public interface IDeviceInspectResultAppService : IApplicationService

@@ -2,16 +2,8 @@ using Volo.Abp.Application.Services;
 
 namespace Jalrinix.StandardWork.Exec.DeviceInspectResults.Dto;
 
-public class DeviceResultStatisticsDto
+public class DeviceResultStatisticsDto : DeviceInspectResultStatisticsDto
 {
-    public Guid Id { get; set; }
-    public Guid DeviceResultId { get; set; }
-    public Guid DeviceId { get; set; }
-    public Guid WorkResultIdentity { get; set; }
-    public int InspectItemCount { get; set; }
-    public int ExceptionInspectItemCount { get; set; }
-    public int NoteCount { get; set; }
-    public int ImgCount { get; set; }
     public DeviceInspectResultDto Result { get; set; }
 }
 

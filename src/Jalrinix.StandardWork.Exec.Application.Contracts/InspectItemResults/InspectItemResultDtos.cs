@@ -31,23 +31,12 @@ public class InspectItemResultDto : CreationAuditedEntityDto<Guid>
     public bool HasNode { get; set; }
 }
 
-public class InspectItemResultCreateDto
+public class InspectItemResultCreateDto : InspectItemResultUpdateDto
 {
     public Guid WorkId { get; set; }
     public Guid? WorkflowId { get; set; }
-    public Guid InspectItemId { get; set; }
     public string InspectItemName { get; set; }
     public DateTime InspectTime { get; set; }
-    public string Result { get; set; }
-    public string Status { get; set; }
-    public string UnitName { get; set; }
-    public string MinLimit { get; set; }
-    public string MaxLimit { get; set; }
-    public string ImportanceLevel { get; set; }
-    public Guid DeviceId { get; set; }
-    public Guid WorkResultIdentity { get; set; }
-    public string Gps { get; set; }
-    public bool Rewrite { get; set; }
     public string Remark { get; set; }
     public string RemarkImages { get; set; }
     public string ForwardTo { get; set; }
