@@ -61,8 +61,7 @@ namespace Jalrinix.StandIn
 
             var identity = new ClaimsIdentity(new[]
             {
-                new Claim(ClaimTypes.NameIdentifier, user.Id.ToString()), new Claim(ClaimTypes.Name, user.UserName),
-                new Claim("tenantid", user.TenantId?.ToString() ?? "")
+                new Claim(ClaimTypes.NameIdentifier, user.Id.ToString()), new Claim("tenantid", user.TenantId?.ToString() ?? "")
             }, Scheme);
             return Task.FromResult(AuthenticateResult.Success(new AuthenticationTicket(new ClaimsPrincipal(identity), Scheme)));
         }
@@ -201,7 +200,6 @@ namespace Jalrinix.Workflow.Workflows
 {
     public class WorkflowSettingDto
     {
-        public string BusinessCode { get; set; }
         public bool IsEnabled { get; set; }
     }
 
@@ -227,7 +225,7 @@ namespace Jalrinix.Workflow.Workflows
 
         public Task<WorkflowSettingDto> GetSettingByBusinessCodeAsync(string businessCode)
         {
-            return Task.FromResult(new WorkflowSettingDto { BusinessCode = businessCode, IsEnabled = _data.WorkflowCodes.Contains(businessCode) });
+            return Task.FromResult(new WorkflowSettingDto { IsEnabled = _data.WorkflowCodes.Contains(businessCode) });
         }
     }
 

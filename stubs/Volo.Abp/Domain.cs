@@ -198,7 +198,6 @@ namespace Volo.Abp.MultiTenancy
     public interface ICurrentTenant
     {
         Guid? Id { get; }
-        bool IsAvailable { get; }
         IDisposable Change(Guid? id, string name = null);
     }
 
@@ -207,8 +206,6 @@ namespace Volo.Abp.MultiTenancy
         private readonly AsyncLocal<Guid?> _id = new();
 
         public Guid? Id => _id.Value;
-
-        public bool IsAvailable => Id.HasValue;
 
         public IDisposable Change(Guid? id, string name = null)
         {
@@ -223,9 +220,7 @@ namespace Volo.Abp.Users
 {
     public interface ICurrentUser
     {
-        bool IsAuthenticated { get; }
         Guid? Id { get; }
-        string UserName { get; }
         Guid? TenantId { get; }
     }
 
@@ -240,11 +235,7 @@ namespace Volo.Abp.Users
 
         private ClaimsPrincipal Principal => _httpContextAccessor.HttpContext?.User;
 
-        public bool IsAuthenticated => Id.HasValue;
-
         public Guid? Id => Guid.TryParse(Principal?.FindFirst(ClaimTypes.NameIdentifier)?.Value, out var id) ? id : null;
-
-        public string UserName => Principal?.FindFirst(ClaimTypes.Name)?.Value;
 
         public Guid? TenantId => Guid.TryParse(Principal?.FindFirst("tenantid")?.Value, out var id) ? id : null;
     }

@@ -14,13 +14,11 @@ namespace Volo.Abp
     public class UserFriendlyException : AbpException
     {
         public string Code { get; set; }
-        public string Details { get; set; }
 
-        public UserFriendlyException(string message, string code = null, string details = null, Exception innerException = null)
+        public UserFriendlyException(string message, string code = null, Exception innerException = null)
             : base(message, innerException)
         {
             Code = code;
-            Details = details;
         }
     }
 

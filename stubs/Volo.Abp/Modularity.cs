@@ -139,7 +139,6 @@ namespace Volo.Abp.DependencyInjection
     public interface IAbpLazyServiceProvider
     {
         T LazyGetRequiredService<T>();
-        T LazyGetService<T>();
     }
 
     public class AbpLazyServiceProvider : IAbpLazyServiceProvider, ITransientDependency
@@ -157,16 +156,6 @@ namespace Volo.Abp.DependencyInjection
             if (!_services.TryGetValue(typeof(T), out var service))
             {
                 service = _services[typeof(T)] = _serviceProvider.GetRequiredService<T>();
-            }
-
-            return (T)service;
-        }
-
-        public T LazyGetService<T>()
-        {
-            if (!_services.TryGetValue(typeof(T), out var service))
-            {
-                service = _services[typeof(T)] = _serviceProvider.GetService<T>();
             }
 
             return (T)service;

@@ -189,23 +189,12 @@ namespace Volo.Abp.BackgroundWorkers
 {
     public class PeriodicBackgroundWorkerContext
     {
-        public IServiceProvider ServiceProvider { get; }
-
-        public PeriodicBackgroundWorkerContext(IServiceProvider serviceProvider)
-        {
-            ServiceProvider = serviceProvider;
-        }
     }
 
     public abstract class AsyncPeriodicBackgroundWorkerBase
     {
-        protected AbpAsyncTimer Timer { get; }
-        protected IServiceScopeFactory ServiceScopeFactory { get; }
-
         protected AsyncPeriodicBackgroundWorkerBase(AbpAsyncTimer timer, IServiceScopeFactory serviceScopeFactory)
         {
-            Timer = timer;
-            ServiceScopeFactory = serviceScopeFactory;
         }
 
         protected abstract Task DoWorkAsync(PeriodicBackgroundWorkerContext workerContext);
