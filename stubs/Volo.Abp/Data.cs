@@ -124,12 +124,6 @@ namespace Volo.Abp.Domain.Repositories
         {
             return repository.EnsurePropertyLoadedAsync(entity, propertyExpression);
         }
-
-        public static Task EnsureCollectionLoadedAsync<TEntity, TKey, TProperty>(this IRepository<TEntity, TKey> repository, TEntity entity,
-            Expression<Func<TEntity, IEnumerable<TProperty>>> propertyExpression) where TEntity : class, IEntity<TKey> where TProperty : class
-        {
-            return repository.EnsureCollectionLoadedAsync(entity, propertyExpression);
-        }
     }
 }
 
@@ -282,6 +276,8 @@ namespace Volo.Abp.Domain.Repositories.EntityFrameworkCore
 
         public virtual async Task<IQueryable<TEntity>> GetQueryableAsync() => await GetDbSetAsync();
 
+        public virtual async Task<IQueryable<TEntity>> WithDetailsAsync() => await GetQueryableAsync();
+
         public virtual async Task<TEntity> FindAsync(Expression<Func<TEntity, bool>> predicate, CancellationToken cancellationToken = default)
         {
             return await (await GetQueryableAsync()).Where(predicate).SingleOrDefaultAsync(cancellationToken);
@@ -344,7 +340,7 @@ namespace Volo.Abp.Domain.Repositories.EntityFrameworkCore
 
         public virtual async Task<TEntity> FindAsync(TKey id, bool includeDetails = true, CancellationToken cancellationToken = default)
         {
-            return await (await GetQueryableAsync()).FirstOrDefaultAsync(e => e.Id.Equals(id), cancellationToken);
+            return await (includeDetails ? await WithDetailsAsync() : await GetQueryableAsync()).FirstOrDefaultAsync(e => e.Id.Equals(id), cancellationToken);
         }
 
         public virtual async Task<TEntity> GetAsync(TKey id, bool includeDetails = true, CancellationToken cancellationToken = default)

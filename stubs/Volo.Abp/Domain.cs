@@ -81,20 +81,6 @@ namespace Volo.Abp.Domain.Entities.Auditing
         Guid? CreatorId { get; set; }
     }
 
-    public abstract class CreationAuditedEntity<TKey> : Entity<TKey>, IHasCreationTime, IMayHaveCreator
-    {
-        public virtual DateTime CreationTime { get; set; }
-        public virtual Guid? CreatorId { get; set; }
-
-        protected CreationAuditedEntity()
-        {
-        }
-
-        protected CreationAuditedEntity(TKey id) : base(id)
-        {
-        }
-    }
-
     public abstract class CreationAuditedAggregateRoot<TKey> : AggregateRoot<TKey>, IHasCreationTime, IMayHaveCreator
     {
         public virtual DateTime CreationTime { get; set; }

@@ -39,8 +39,6 @@ namespace Volo.Abp.Threading
     public static class AsyncHelper
     {
         public static TResult RunSync<TResult>(Func<Task<TResult>> func) => Task.Run(func).GetAwaiter().GetResult();
-
-        public static void RunSync(Func<Task> action) => Task.Run(action).GetAwaiter().GetResult();
     }
 }
 

@@ -1,4 +1,5 @@
 using System.Net.Http.Json;
+using System.Text.Json.Nodes;
 using Jalrinix.NotificationManagement.Notifications;
 using Jalrinix.StandardWork.Exec.WorkResults.Jobs;
 using Jalrinix.StandardWork.Exec.WorkResults.Notifications;
@@ -55,6 +56,23 @@ public class BackgroundTests : IClassFixture<ExecHost>
 
         Assert.Contains(_host.Logs, x => x.StartsWith($"Workflow restarted: {instance} StandardWork.Audit for {id}"));
         Assert.Equal(instance, (await Send(client.GetAsync($"/api/app/work-result/get?resultId={id}")))!["workflowInstanceId"]!.GetValue<string>());
+    }
+
+    [Fact]
+    public async Task A_work_without_a_workflow_definition_starts_no_workflow()
+    {
+        var identity = Guid.NewGuid().ToString();
+        var submission = Submission(identity, status: 6);
+        var box = DeviceOf(Box, identity);
+        var work = "3a1c0000-0000-0000-0000-000000000002";
+        (submission["workId"], box["workId"]) = (work, work);
+        submission["deviceResults"] = new JsonArray(box);
+        var client = _host.As();
+        var id = (await Send(client.PostAsJsonAsync("/api/app/work-result", submission)))!["id"]!.GetValue<string>();
+
+        await _host.WaitForLogAsync($"[WorkId:{work}]");
+        Assert.Equal(6, (await Send(client.GetAsync($"/api/app/work-result/get?resultId={id}")))!["workExecStatus"]!.GetValue<int>());
+        Assert.DoesNotContain(_host.Logs, x => x.StartsWith("Workflow") && x.Contains(id));
     }
 
     [Fact]

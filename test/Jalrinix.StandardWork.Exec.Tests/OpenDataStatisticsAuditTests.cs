@@ -51,22 +51,30 @@ public class OpenDataStatisticsAuditTests : IClassFixture<ExecHost>
     }
 
     [Fact]
-    public async Task Totals_for_today_and_this_year_add_up_the_statistics()
+    public async Task Totals_for_today_week_month_and_year_count_only_their_period()
     {
         async Task<JsonNode> Totals(int type) => await Send(_client.GetAsync($"/api/app/open-data/get-work-result-statistics?StatisticType={type}"));
-        var before = await Totals(0);
-        await SubmitWithStatisticsAsync();
-
-        foreach (var type in new[] { 0, 1, 2, 3 })
+        var types = new[] { 0, 1, 2, 3 };
+        var before = new List<JsonNode>();
+        foreach (var type in types)
         {
-            var after = await Totals(type);
-            Assert.True(after!["deviceCount"]!.GetValue<int>() >= before!["deviceCount"]!.GetValue<int>() + 3);
+            before.Add(await Totals(type));
         }
 
-        var today = await Totals(0);
-        Assert.Equal(before!["exceptionalDeviceCount"]!.GetValue<int>() + 1, today!["exceptionalDeviceCount"]!.GetValue<int>());
-        Assert.Equal(before["inspectItemCount"]!.GetValue<int>() + 3, today["inspectItemCount"]!.GetValue<int>());
-        Assert.Equal(before["duration"]!.GetValue<double>() + 1.5, today["duration"]!.GetValue<double>(), 3);
+        var old = Guid.NewGuid().ToString();
+        var submission = Submission(old);
+        var day = DateTime.Today.AddDays(-400).ToString("yyyy-MM-dd");
+        (submission["startTime"], submission["endTime"]) = (day + "T08:00:00", day + "T09:30:00");
+        await Send(_client.PostAsJsonAsync("/api/app/work-result", submission));
+        await Send(_client.PostAsJsonAsync("/api/app/work-result-statistic/statistic", new { workResultIdentity = old }));
+        await SubmitWithStatisticsAsync();
+
+        foreach (var type in types)
+        {
+            var after = await Totals(type);
+            double Change(string total) => after![total]!.GetValue<double>() - before[type]![total]!.GetValue<double>();
+            Assert.Equal((3.0, 1.0, 3.0, 1.5), (Change("deviceCount"), Change("exceptionalDeviceCount"), Change("inspectItemCount"), Math.Round(Change("duration"), 3)));
+        }
     }
 
     [Fact]
@@ -114,7 +122,7 @@ public class OpenDataStatisticsAuditTests : IClassFixture<ExecHost>
         Assert.Equal(1, byResult.Single(x => x!["deviceId"]!.GetValue<string>() == Pump)!["exceptionInspectItemCount"]!.GetValue<int>());
         Assert.Equal("device 1", byResult.Single(x => x!["deviceId"]!.GetValue<string>() == Pump)!["result"]!["deviceName"]!.GetValue<string>());
 
-        var latest = (await Send(_client.GetAsync($"/api/app/device-result-statistics/get-lastest?WorkResultIdentity={later}")))!["items"]!.AsArray();
+        var latest = (await Send(_client.GetAsync($"/api/app/device-result-statistics/get-lastest?WorkResultIdentity={later}&Begin={Today}T23:59:59")))!["items"]!.AsArray();
         Assert.DoesNotContain(latest, x => x!["workResultIdentity"]!.GetValue<string>() == later);
         Assert.Contains(latest, x => x!["workResultIdentity"]!.GetValue<string>() == identity);
         var byDevice = (await Send(_client.GetAsync($"/api/app/device-result-statistics/get-lastest?DeviceIds={Fan}")))!["items"]!.AsArray();

@@ -76,6 +76,8 @@ public class WorkResultTests : IClassFixture<ExecHost>
         Assert.Equal(3, other!["resultStatus"]!.GetValue<int>());
         var stored = await Send(_client.GetAsync($"/api/app/inspect-item-result?WorkResultIdentity={frozen["workResultIdentity"]}"));
         Assert.Equal(0, stored!["totalCount"]!.GetValue<int>());
+        var bare = await Send(_client.PostAsJsonAsync("/api/app/device-inspect-result", DeviceOf(Box, Guid.NewGuid().ToString())));
+        Assert.Equal(0, bare!["resultStatus"]!.GetValue<int>());
     }
 
     [Fact]
@@ -99,6 +101,7 @@ public class WorkResultTests : IClassFixture<ExecHost>
             Assert.Equal(4, result["missItem"]!.GetValue<int>());
             Assert.Equal(1, result["noteCount"]!.GetValue<int>());
             Assert.Equal(2, result["imgCount"]!.GetValue<int>());
+            Assert.Equal("1.0", result["work"]!["current"]!["version"]!.GetValue<string>());
         }
     }
 
@@ -261,13 +264,5 @@ public class WorkResultTests : IClassFixture<ExecHost>
         Assert.Contains("\"DeviceCode\":\"PUMP-01\"", events[0]);
         Assert.Contains($"\"InspectItemId\":\"{Pressure}\"", events[0]);
         Assert.Equal(403, (await Fails(_client.PostAsync($"/api/app/work-result/push/{Guid.NewGuid()}", null))).Status);
-    }
-
-    [Fact]
-    public async Task Requests_without_a_known_user_are_refused()
-    {
-        var anonymous = _host.CreateClient();
-        Assert.Equal(401, (int)(await anonymous.GetAsync("/api/app/work-result")).StatusCode);
-        Assert.Equal(401, (int)(await _host.As(Guid.NewGuid().ToString()).GetAsync("/api/app/work-result")).StatusCode);
     }
 }

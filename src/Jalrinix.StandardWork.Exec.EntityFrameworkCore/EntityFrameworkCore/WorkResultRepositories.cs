@@ -18,6 +18,8 @@ public class EfCoreWorkResultRepository : EfCoreRepository<ExecDbContext, WorkRe
     {
     }
 
+    public override async Task<IQueryable<WorkResult>> WithDetailsAsync() => (await GetQueryableAsync()).Include(x => x.Work);
+
     public async Task<long> GetCountAsync(string buildingName = null, string companyName = null, DateTime? startXlargerThanStartTime = null,
         DateTime? startXlowerThanStartTime = null, DateTime? endXlargerThanEndTime = null, DateTime? endXlowerThanEndTime = null,
         Guid? workId = null, Guid? workRecordId = null, Guid? workTaskGroupId = null, bool? isErr = null, string impLevel = null,
@@ -64,7 +66,7 @@ public class EfCoreWorkResultRepository : EfCoreRepository<ExecDbContext, WorkRe
 
     public async Task<WorkResult> FindByIdentifier(Guid workResultIdentity)
     {
-        return await (await GetQueryableAsync()).FirstOrDefaultAsync(x => x.WorkResultIdentity == workResultIdentity);
+        return await (await WithDetailsAsync()).FirstOrDefaultAsync(x => x.WorkResultIdentity == workResultIdentity);
     }
 
     public async Task<WorkResult> FindByWorkId(Guid workId)

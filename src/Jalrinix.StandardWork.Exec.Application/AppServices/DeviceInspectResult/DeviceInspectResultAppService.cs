@@ -205,7 +205,7 @@ namespace Jalrinix.StandardWork.Exec.AppServices.DeviceInspectResults
         {
             if (InspectItemResults.IsNullOrEmpty() || InspectItemResults.All(x => x.Result.IsNullOrEmpty()) && InspectItemResults.All(x => x.Status.IsNullOrEmpty()))
             {
-                var taskGroup = await _workTaskGroups.FirstOrDefaultAsync(x => x.WorkId == result.WorkId && x.WorkVersion == result.WorkVersion);
+                var taskGroup = await _workTaskGroups.FirstOrDefaultAsync(x => x.WorkId == result.WorkId && x.WorkVersion == result.WorkVersion && x.DeviceId == result.DeviceId);
                 if (taskGroup != null)
                 {
                     var query = await AsyncExecuter.ToListAsync(
