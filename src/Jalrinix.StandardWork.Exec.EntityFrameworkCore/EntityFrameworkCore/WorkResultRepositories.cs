@@ -74,10 +74,7 @@ public class EfCoreWorkResultRepository : EfCoreRepository<ExecDbContext, WorkRe
         return await (await GetQueryableAsync()).Where(x => x.WorkId == workId).OrderByDescending(x => x.CreationTime).FirstOrDefaultAsync();
     }
 
-    public async Task<WorkResult> FindDetailAsync(Guid workResultIdentity)
-    {
-        return await (await GetQueryableAsync()).Include(x => x.Work).FirstOrDefaultAsync(x => x.WorkResultIdentity == workResultIdentity);
-    }
+    public Task<WorkResult> FindDetailAsync(Guid workResultIdentity) => FindByIdentifier(workResultIdentity);
 
     public async Task<List<WorkResult>> GetHistoryDataAsync(Guid workId, DateTime? start, DateTime? end)
     {
