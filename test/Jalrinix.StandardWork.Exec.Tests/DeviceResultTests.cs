@@ -47,6 +47,9 @@ public class DeviceResultTests : IClassFixture<ExecHost>
         Assert.Single(await Devices($"WorkResultIdentity={identity}&Filter=device 2"));
         Assert.Equal(2, (await Devices($"WorkResultIdentity={identity}&UserId={Worker}")).Count);
         Assert.Empty(await Devices($"WorkResultIdentity={identity}&UserId={Auditor}"));
+        var outside = Guid.NewGuid().ToString();
+        await Send(_client.PostAsJsonAsync("/api/app/device-inspect-result", DeviceOf(outside, identity)));
+        Assert.Null((await Devices($"WorkResultIdentity={identity}")).Single(x => x!["deviceId"]!.GetValue<string>() == outside)!["taskGroup"]);
     }
 
     [Fact]
@@ -145,7 +148,9 @@ public class DeviceResultTests : IClassFixture<ExecHost>
     public async Task Check_verifies_the_abnormal_items_of_a_device_and_requires_its_parameters()
     {
         var identity = Guid.NewGuid().ToString();
-        await _host.SubmitAsync(identity);
+        var submission = Submission(identity);
+        submission["deviceResults"]![0]!["inspectItemResults"]![1]!["importanceLevel"] = null;
+        await Send(_client.PostAsJsonAsync("/api/app/work-result", submission));
 
         Assert.Equal((403, "Exec:0001"), await Fails(_client.PostAsJsonAsync("/api/app/device-inspect-result/check", new { workResultIdentity = identity, workId = WorkId })));
         await Send(_client.PostAsJsonAsync("/api/app/device-inspect-result/check",

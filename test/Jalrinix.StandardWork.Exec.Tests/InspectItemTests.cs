@@ -130,9 +130,9 @@ public class InspectItemTests : IClassFixture<ExecHost>
     [Fact]
     public async Task Notes_carry_images_and_copied_users_who_are_notified()
     {
-        var identity = Guid.NewGuid().ToString();
+        var (identity, device) = (Guid.NewGuid().ToString(), Guid.NewGuid().ToString());
         var created = await Send(_client.PostAsJsonAsync("/api/app/inspect-result",
-            new { workResultIdentity = identity, text = "see photo", fileTokens = "f1,f2", copyToUserIdStrs = Auditor + ",not-a-guid" }));
+            new { workResultIdentity = identity, deviceId = device, text = "see photo", fileTokens = "f1,f2", copyToUserIdStrs = Auditor + ",not-a-guid" }));
         var id = created!["id"]!.GetValue<string>();
 
         Assert.Equal(new[] { "f1", "f2" }, created["fileTokens"]!.AsArray().Select(x => x!.GetValue<string>()).OrderBy(x => x));
@@ -142,6 +142,7 @@ public class InspectItemTests : IClassFixture<ExecHost>
         Assert.Equal("see photo", (await Send(_client.GetAsync($"/api/app/inspect-result/{id}")))!["text"]!.GetValue<string>());
         var grouped = (await Send(_client.GetAsync($"/api/app/inspect-result/get-check-list?WorkResultIdentity={identity}")))!.AsArray();
         Assert.Equal(id, grouped.Single()!.AsArray().Single()!["id"]!.GetValue<string>());
+        Assert.Equal(id, (await Send(_client.GetAsync($"/api/app/inspect-result/get-check-list?DeviceId={device}")))![0]![0]!["id"]!.GetValue<string>());
 
         await Send(_client.DeleteAsync($"/api/app/inspect-result/{id}"));
         Assert.Empty(await Notes($"WorkResultIdentity={identity}"));

@@ -147,7 +147,7 @@ public class OpenDataStatisticsAuditTests : IClassFixture<ExecHost>
         var audits = (await Send(auditor.PostAsJsonAsync("/api/app/work-audit/audit-work-result", Audit(id))))!.AsArray();
 
         Assert.Equal((5, "li.na"), (audits.Single()!["onTimeStars"]!.GetValue<int>(), audits.Single()!["userData"]!["userName"]!.GetValue<string>()));
-        Assert.Equal(4, (await Send(_client.GetAsync($"/api/app/work-result/get?resultId={id}")))!["workExecStatus"]!.GetValue<int>());
+        Assert.Equal(3, (await Send(_client.GetAsync($"/api/app/work-result/get?resultId={id}")))!["workExecStatus"]!.GetValue<int>());
         Assert.Equal(403, (await Fails(auditor.PostAsJsonAsync("/api/app/work-audit/audit-work-result", Audit(id)))).Status);
         Assert.Equal((403, "Exec:0002"), await Fails(auditor.PostAsJsonAsync("/api/app/work-audit/audit-work-result", new { workResultId = Array.Empty<string>() })));
     }

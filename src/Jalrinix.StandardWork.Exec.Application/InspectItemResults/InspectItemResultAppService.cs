@@ -196,7 +196,7 @@ namespace Jalrinix.StandardWork.Exec.InspectItemResults
             {
                 Logger.LogError($"写入检查项结果错误！");
                 Logger.LogException(ex);
-                return null!;
+                throw;
             }
            
         }
@@ -249,11 +249,12 @@ namespace Jalrinix.StandardWork.Exec.InspectItemResults
 
             if (dto.Start != null)
             {
-                if(dto.End != null)
-                {
-                    entities = entities.Where(x => x.InspectTime <= dto.End.Value.ToEnd() && x.InspectTime >=  dto.Start.Value.Date).ToList();
+                entities = entities.Where(x => x.InspectTime >= dto.Start.Value.Date).ToList();
+            }
 
-                }
+            if (dto.End != null)
+            {
+                entities = entities.Where(x => x.InspectTime <= dto.End.Value.ToEnd()).ToList();
             }
 
             return entities.Select(x => MapResult(x)).ToList();
@@ -301,6 +302,10 @@ namespace Jalrinix.StandardWork.Exec.InspectItemResults
             }
 
             var item = await _repository.FindAsync(input.InspectItemId.Value, input.WorkResultIdentity);
+            if (item == null)
+            {
+                throw new EntityNotFoundException(typeof(Result.InspectItemResult), input.InspectItemId);
+            }
 
             if (item.Check == CheckStatus.UnChecked)
             {

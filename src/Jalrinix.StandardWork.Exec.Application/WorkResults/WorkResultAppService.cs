@@ -31,6 +31,7 @@ using Volo.Abp.Application.Dtos;
 using Volo.Abp.BackgroundJobs;
 using Volo.Abp.Caching;
 using Volo.Abp.Data;
+using Volo.Abp.Domain.Entities;
 using Volo.Abp.Domain.Repositories;
 using Volo.Abp.EventBus.Distributed;
 using Volo.Abp.EventBus.Local;
@@ -478,6 +479,10 @@ namespace Jalrinix.StandardWork.Exec.AppServices.WorkResults
         {
             List<ExportExcelDto> result = new List<ExportExcelDto>();
             var work = await _workResultRepository.FindDetailAsync(identity);
+            if (work == null)
+            {
+                throw new EntityNotFoundException(typeof(WorkResult), identity);
+            }
             var devices = await _deviceInspectResultRepository.GetListByResultAsync(identity);
             var items =await  _inspectItemResultRepository.GetListByResultAsync(identity);
             var group = items.GroupBy(x => x.DeviceId);
@@ -592,6 +597,8 @@ namespace Jalrinix.StandardWork.Exec.AppServices.WorkResults
         /// <returns></returns>
         public async Task<FileDto> WorkResultExportExcelAsync(GetWorkResultsInput input)
         {
+            input.SkipCount = 0;
+            input.MaxResultCount = int.MaxValue;
             var result = await GetListAsync(input);
             String path = "作业巡检结果列表.xlsx";
 

@@ -115,5 +115,5 @@ public interface IInspectResultRepository : IRepository<InspectResult, Guid>
 
     Task<long> GetCountAsync(Guid? workId, Guid? deviceId, Guid? inspectItemId, Guid? workResultIdentity, NoteType? noteType);
 
-    Task<List<InspectResult>> FindListbyIdAsync(Guid workResultIdentity, Guid? workId, Guid? deviceId, Guid? inspectItemId, NoteType noteType);
+    Task<List<InspectResult>> FindListbyIdAsync(Guid? workResultIdentity, Guid? workId, Guid? deviceId, Guid? inspectItemId, NoteType noteType);
 }

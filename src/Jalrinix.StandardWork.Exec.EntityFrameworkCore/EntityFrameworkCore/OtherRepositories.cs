@@ -30,7 +30,7 @@ public class EfCoreInspectResultRepository : EfCoreRepository<ExecDbContext, Ins
         return await (await FilterAsync(workId, deviceId, inspectItemId, workResultIdentity, noteType)).LongCountAsync();
     }
 
-    public async Task<List<InspectResult>> FindListbyIdAsync(Guid workResultIdentity, Guid? workId, Guid? deviceId, Guid? inspectItemId, NoteType noteType)
+    public async Task<List<InspectResult>> FindListbyIdAsync(Guid? workResultIdentity, Guid? workId, Guid? deviceId, Guid? inspectItemId, NoteType noteType)
     {
         return await (await FilterAsync(workId, deviceId, inspectItemId, workResultIdentity, noteType)).OrderByDescending(x => x.CreationTime).ToListAsync();
     }

@@ -128,6 +128,7 @@ namespace Jalrinix.StandardWork.Exec.AppServices.DeviceInspectResults
             return ObjectMapper.Map<DeviceInspectResult, DeviceInspectResultDto>(entity);
         }
 
+        [Authorize("WorkDesignWorkExec.Delete")]
         public virtual async Task DeleteAsync(Guid id)
         {
             await _deviceInspectResultRepository.DeleteAsync(id);
@@ -351,7 +352,7 @@ namespace Jalrinix.StandardWork.Exec.AppServices.DeviceInspectResults
                 taskGroup = await _workTaskGroups.FirstOrDefaultAsync(x => x.WorkId == dto.WorkId && x.DeviceId == entity.DeviceId);
             }
             dto.TaskGroup = ObjectMapper.Map<WorkTaskGroup, TaskGroupDto>(taskGroup);
-            var inspectItemCount = tasks.Count(x => x.TaskGroupId == taskGroup.Id);
+            var inspectItemCount = tasks.Count(x => x.TaskGroupId == taskGroup?.Id);
             dto.InspectItemCount = inspectItemCount;
 
             if (statistics != null)
@@ -559,22 +560,20 @@ namespace Jalrinix.StandardWork.Exec.AppServices.DeviceInspectResults
                 throw new JalrizoUserFriendlyException(ErrorDescriber.ParamIsNull);
             }
             var taskResults = (await _inspectItemResultRepository
-                .GetListbyIdentityAsync(input.WorkResultIdentity, null, input.DeviceId)).Where(x => Int32.Parse(x.ImportanceLevel) != 0);
+                .GetListbyIdentityAsync(input.WorkResultIdentity, null, input.DeviceId)).Where(x => x.IsAbnormal());
             foreach (var result in taskResults)
             {
                 result.SetCheck(true);
                 await _inspectItemResultRepository.UpdateAsync(result);
-
-                //创建跟进记录
-                var workDevice = input.WorkName + "/" + input.DeviceName;
-                var note = new Jalrinix.StandardWork.Exec.InspectResults.InspectResult(GuidGenerator.Create(), input.WorkResultIdentity, workDevice,
-                    null, input.WorkName, input.DeviceId, input.DeviceName,
-                    null, "", null, CurrentTenant.Id);
-                note.SetType(NoteType.System);
-                await _inspectResultRepository.InsertAsync(note, false);
-
-
             }
+
+            //创建跟进记录
+            var workDevice = input.WorkName + "/" + input.DeviceName;
+            var note = new Jalrinix.StandardWork.Exec.InspectResults.InspectResult(GuidGenerator.Create(), input.WorkResultIdentity, workDevice,
+                null, input.WorkName, input.DeviceId, input.DeviceName,
+                null, "", null, CurrentTenant.Id);
+            note.SetType(NoteType.System);
+            await _inspectResultRepository.InsertAsync(note, false);
         }
 
 

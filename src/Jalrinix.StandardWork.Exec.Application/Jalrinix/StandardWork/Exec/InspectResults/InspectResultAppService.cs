@@ -91,15 +91,14 @@ namespace Jalrinix.StandardWork.Exec.InspectResults
             if (entity.CreatorId != null)
             {
                 result.User = UserMapper.MapByIdAsync(entity.CreatorId.Value).Result;
-               
+            }
 
-                if (entity.FileTokens != null)
-                    result.FileTokens = entity.FileTokens.Select(x => x.FileToken).ToList();
-                if (entity.CopyToUsers != null && entity.CopyToUsers.Any())
-                {
-                    result.CopyToUsers = AsyncHelper.RunSync(() =>
-                        UserMapper.MapByIdsAsync(entity.CopyToUsers.Select(x => x.UserId).ToArray()));
-                }
+            if (entity.FileTokens != null)
+                result.FileTokens = entity.FileTokens.Select(x => x.FileToken).ToList();
+            if (entity.CopyToUsers != null && entity.CopyToUsers.Any())
+            {
+                result.CopyToUsers = AsyncHelper.RunSync(() =>
+                    UserMapper.MapByIdsAsync(entity.CopyToUsers.Select(x => x.UserId).ToArray()));
             }
 
             return result;
@@ -107,7 +106,7 @@ namespace Jalrinix.StandardWork.Exec.InspectResults
 
         public async Task<List<IGrouping<DateTime, InspectResultDto>>> GetCheckListAsync(GetInspectResultInput input)
         {
-            var entities = await Repository.FindListbyIdAsync(input.WorkResultIdentity.Value, input.WorkId, input.DeviceId, input.InspectItemId, input.NodeType ?? NoteType.工作结果);
+            var entities = await Repository.FindListbyIdAsync(input.WorkResultIdentity, input.WorkId, input.DeviceId, input.InspectItemId, input.NodeType ?? NoteType.工作结果);
             var result = entities.Select(x => MapResult(x)).ToList();
             var groupedItems = result.GroupBy(x => x.CreationTime.Date).OrderByDescending(x => x.Key).ToList();
             return groupedItems;

@@ -30,9 +30,9 @@ public class WorkResultStatisticAppService : ExecAppService, IWorkResultStatisti
         try
         {
             await _settingManager.GetOrNullForTenantAsync("Exec.EventPushSetting.AutoPush",
-                CurrentTenant.Id.Value);
+                CurrentTenant.Id ?? Guid.Empty);
             await _settingManager.GetOrNullForTenantAsync("Exec.EventPushSetting.PushAfterAudited",
-                CurrentTenant.Id.Value);
+                CurrentTenant.Id ?? Guid.Empty);
             if (input.WorkResultIdentity.HasValue)
             {
                 var workResult = await _workResults.FindByIdentifier(input.WorkResultIdentity.Value);
@@ -61,6 +61,7 @@ public class WorkResultStatisticAppService : ExecAppService, IWorkResultStatisti
         catch (Exception e)
         {
             Logger.LogException(e);
+            throw;
         }
     }
 }

@@ -41,6 +41,7 @@ public class WorkAuditAppService : ExecAppService, IWorkAuditAppService
     /// </summary>
     /// <param name="input"></param>
     /// <returns></returns>
+    [Authorize("WorkDesignWorkExec.Audit")]
     public async Task MultiAuditWorkResultAsync(MultiAuditDto input)
     {
         var workResult = await _workResultRepository.GetAsync(input.BusinessId);
@@ -106,7 +107,10 @@ public class WorkAuditAppService : ExecAppService, IWorkAuditAppService
                 await uow.SaveChangesAsync();
                 var isCompleteAudit = await WorkAuditHelper.IsAuditCompletedAsync(id, auditor);
 
-                workResult.SetStatus(isCompleteAudit ? WorkflowStatus.Refuse : WorkflowStatus.Pass);
+                if (isCompleteAudit)
+                {
+                    workResult.SetStatus(WorkflowStatus.Pass);
+                }
                 Logger.LogInformation("审核结果："+workResult.WorkExecStatus.ToString());
 
                 await _workResultRepository.UpdateAsync(workResult);
