@@ -610,8 +610,8 @@ namespace Jalrinix.StandardWork.Exec.AppServices.WorkResults
         public async Task<WorkResultSettingDto> GetWorkResultSettingAsync()
         {
             var result = new WorkResultSettingDto();
-            result.AutoPushEvent = (await SettingManager.GetOrNullForTenantAsync("Exec.EventPushSetting.AutoPush", CurrentTenant.Id!.Value))?.ToLower()=="true";
-            result.PushEventAfterAudited = (await SettingManager.GetOrNullForTenantAsync("Exec.EventPushSetting.PushAfterAudited", CurrentTenant.Id!.Value))?.ToLower()=="true";
+            result.AutoPushEvent = (await SettingManager.GetOrNullForTenantAsync("Exec.EventPushSetting.AutoPush", CurrentTenant.Id ?? Guid.Empty))?.ToLower()=="true";
+            result.PushEventAfterAudited = (await SettingManager.GetOrNullForTenantAsync("Exec.EventPushSetting.PushAfterAudited", CurrentTenant.Id ?? Guid.Empty))?.ToLower()=="true";
 
             return result;
         }
