@@ -135,7 +135,7 @@ namespace Jalrinix.StandardWork.Exec.InspectItemResults
             //创建备注---
             if (!input.Remark.IsNullOrWhiteSpace() || !input.RemarkImages.IsNullOrWhiteSpace())
             {
-                var item1 =  _inspectResultAppService.CreateEntity(new InspectResults.CreateInspectResultDto
+                var note = _inspectResultAppService.CreateEntity(new InspectResults.CreateInspectResultDto
                 {
                     WorkId = input.WorkId,
                     WorkName = work.Title,
@@ -150,7 +150,7 @@ namespace Jalrinix.StandardWork.Exec.InspectItemResults
                     WorkResultIdentity = input.WorkResultIdentity
                 });
 
-                notes.Add(item1);
+                notes.Add(note);
 
             }
 

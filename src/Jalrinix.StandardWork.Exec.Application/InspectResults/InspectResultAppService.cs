@@ -33,9 +33,9 @@ namespace Jalrinix.StandardWork.Exec.InspectResults
             var result = new InspectResult(GuidGenerator.Create(), input.WorkResultIdentity, input.Text, input.WorkId, input.WorkName,
                 input.DeviceId, input.DeviceName, input.InspectItemId, input.InspectItemName, input.ParentId, CurrentTenant.Id);
             result.SetType(input.NoteType);
-            foreach (var copyToUserIdStr in input.CopyToUserIdStrs.ParseUserIds())
+            foreach (var copyToUserId in input.CopyToUserIdStrs.ParseUserIds())
             {
-                result.CopyToUser(copyToUserIdStr);
+                result.CopyToUser(copyToUserId);
             }
 
             foreach (var fileToken in input.FileTokens.UnJoinToArray(','))

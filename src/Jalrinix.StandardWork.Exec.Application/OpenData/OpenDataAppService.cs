@@ -42,15 +42,15 @@ namespace Jalrinix.StandardWork.Exec.OpenData
         public async Task<DeviceStatisticHistoryDto> GetDeviceStatisticsAsync(Guid deviceId)
         {
             var deviceResults = await _deviceInspectResultReadOnlyRepository.GetListAsync(deviceId);
-            var abnormalData = await _inspectItemResultReadOnlyRepository.GetListAsync(deviceId, 0, int.MaxValue);
-            var lastItem = abnormalData.LastOrDefault();
-            var firstItem = abnormalData.FirstOrDefault();
+            var inspectItemResults = await _inspectItemResultReadOnlyRepository.GetListAsync(deviceId, 0, int.MaxValue);
+            var lastItem = inspectItemResults.LastOrDefault();
+            var firstItem = inspectItemResults.FirstOrDefault();
 
 
             var result = new DeviceStatisticHistoryDto();
             result.CheckTimes = deviceResults.Count;
-            result.InspectItemCount = abnormalData.Count;
-            result.ExceptionalInspectItemCount = abnormalData.Count(x => x.IsAbnormal());
+            result.InspectItemCount = inspectItemResults.Count;
+            result.ExceptionalInspectItemCount = inspectItemResults.Count(x => x.IsAbnormal());
             result.Duration = firstItem != null && lastItem != null ? (firstItem.InspectTime - lastItem.InspectTime).TotalHours : 0;
 
             return result;

@@ -198,14 +198,14 @@ public class WorkAuditAppService : ExecAppService, IWorkAuditAppService
             item.AuditResult = query;
         }
 
-        var auditRequlst = auditResult.FirstOrDefault(x => x.Comprehensive);
+        var comprehensiveResult = auditResult.FirstOrDefault(x => x.Comprehensive);
 
-        if (auditRequlst is not null)
+        if (comprehensiveResult is not null)
         {
             result.Add(new WorkAuditorWithResult
             {
                 Auditor = null,
-                AuditResult = auditRequlst
+                AuditResult = comprehensiveResult
             });
         }
 

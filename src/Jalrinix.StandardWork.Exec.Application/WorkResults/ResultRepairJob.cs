@@ -11,7 +11,7 @@ namespace Jalrinix.StandardWork.Exec.WorkResults;
 /// </summary>
 public class ResultRepairJob : AsyncPeriodicBackgroundWorkerBase
 {
-    private bool __isRunning;
+    private bool _isRunning;
     public IClock Clock { get; set; }
 
     public ResultRepairJob(AbpAsyncTimer timer, IServiceScopeFactory serviceScopeFactory)
@@ -25,13 +25,13 @@ public class ResultRepairJob : AsyncPeriodicBackgroundWorkerBase
     protected override async Task DoWorkAsync(
         PeriodicBackgroundWorkerContext workerContext)
     {
-        if (__isRunning)
+        if (_isRunning)
         {
             return;
         }
 
-        __isRunning = true;
+        _isRunning = true;
 
-        __isRunning = false;
+        _isRunning = false;
     }
 }

@@ -5,7 +5,6 @@ using Jalrinix.StandardWork.Exec.WorkAudits;
 using Jalrinix.StandardWork.WorkDesign.Works;
 using Volo.Abp.DependencyInjection;
 using Volo.Abp.Domain.Repositories;
-using WorkResultIdentifier = System.Guid;
 
 namespace Jalrinix.StandardWork.Exec.WorkResults;
 
@@ -27,7 +26,7 @@ public class WorkResultProvider : ExecAppService, IWorkResultProvider, ITransien
         _inspectItemResultRepository = inspectItemResultRepository;
     }
 
-    public async Task<WorkResultDto> GetAsync(WorkResultIdentifier id)
+    public async Task<WorkResultDto> GetAsync(Guid id)
     {
         var model = await _workResultRepository.FindAsync(id);
         return await MapWorkResultAsync(model);

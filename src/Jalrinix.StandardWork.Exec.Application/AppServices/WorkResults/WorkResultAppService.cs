@@ -226,10 +226,10 @@ namespace Jalrinix.StandardWork.Exec.AppServices.WorkResults
                      var detailInfo = workInfo?.Details.FirstOrDefault(x => x.Id== input.WorkflowId);
                      version = detailInfo?.Version;
                 }
-                var todayCount = await _workResultRepository.GetCountAsync(
+                var workResultCount = await _workResultRepository.GetCountAsync(
                      workId: workInfo.Id);
                
-                string nextCode = workInfo?.WorkCode +"-"+ DateTime.Now.ToString("yyyy")+"-"+  todayCount.ToString().PadLeft(4,'0');
+                string nextCode = workInfo?.WorkCode +"-"+ DateTime.Now.ToString("yyyy")+"-"+  workResultCount.ToString().PadLeft(4,'0');
 
                 result = await _workResultRepository.FindByIdentifier(input.Identifier); //这里有并发问题。
                 if (result == null)
@@ -380,12 +380,12 @@ namespace Jalrinix.StandardWork.Exec.AppServices.WorkResults
             //获得做过项总数
             var resultInspectItemResult = await _inspectItemResultRepository.GetListAsync(workId: result.WorkId, WorkResultIdentity: result.WorkResultIdentity);
 
-            var noCheckItemResults =resultInspectItemResult.Where(op =>op.ResultType!=Exec.InspectResults.InspectItemResultType.NoCheck).ToList();
-            int inspactItemNum = noCheckItemResults.Count;
+            var checkedItemResults =resultInspectItemResult.Where(op =>op.ResultType!=Exec.InspectResults.InspectItemResultType.NoCheck).ToList();
+            int inspectItemNum = checkedItemResults.Count;
             dto.ItemCount = totalTaskCount;
-            dto.AbnormalItem = noCheckItemResults.Where(op =>op.ResultType!=Exec.InspectResults.InspectItemResultType.NoCheck && op.IsAbnormal()).Count();
-            dto.MissItem = totalTaskCount - inspactItemNum;
-            dto.NormalItem = inspactItemNum - dto.AbnormalItem;
+            dto.AbnormalItem = checkedItemResults.Where(op =>op.ResultType!=Exec.InspectResults.InspectItemResultType.NoCheck && op.IsAbnormal()).Count();
+            dto.MissItem = totalTaskCount - inspectItemNum;
+            dto.NormalItem = inspectItemNum - dto.AbnormalItem;
             dto.CheckItem = resultInspectItemResult.Where(
                     x => x.Check == CheckStatus.NotCheck)
                 .Count();
