@@ -36,10 +36,9 @@ public class DeviceResultStatisticsAppService : ExecAppService, IDeviceResultSta
 
         if (input.WorkResultIdentity.HasValue)
         {
-            Guid[] r = await (await _deviceInspectResultRepository.GetQueryableAsync())
+            input.DeviceIds = await (await _deviceInspectResultRepository.GetQueryableAsync())
                 .Where(x => x.WorkResultIdentity == input.WorkResultIdentity)
                 .Select(x => x.DeviceId).ToDynamicArrayAsync<Guid>();
-            input.DeviceIds = r;
         }
 
         return new ListResultDto<DeviceResultStatisticsDto>(await GetLastestStatisticsListAsync(

@@ -359,7 +359,6 @@ namespace Jalrinix.StandardWork.Exec.InspectItemResults
          
 
 
-            WorkResultSto item = null;
             using (var uow = UnitOfWorkManager.Begin(true))
             {
 
@@ -411,7 +410,7 @@ namespace Jalrinix.StandardWork.Exec.InspectItemResults
             }
 
 
-            item = ObjectMapper.Map<WorkResult, WorkResultSto>(workResult);
+            var item = ObjectMapper.Map<WorkResult, WorkResultSto>(workResult);
 
             await BackgroundJobManager.EnqueueAsync(new WorkResultStatisticBackgroundJobArgs(item) { Affirm = false }, BackgroundJobPriority.Normal);
 

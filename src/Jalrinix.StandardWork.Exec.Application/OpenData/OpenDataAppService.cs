@@ -103,20 +103,15 @@ namespace Jalrinix.StandardWork.Exec.OpenData
             var todayStart = Clock.Now.Date;
             var todayEnd = todayStart.AddDays(1);
             var time = new DateTime[2] { todayStart, todayEnd };
-           var statisticType= input.StatisticType;
-            switch (statisticType)
+            switch (input.StatisticType)
             {
-                case 1//周
-                    :
+                case 1: //周
                     time = GetDateHelper.GetCurrentWeeks(Clock);
                     break;
-                case 2//月
-                    :
+                case 2: //月
                     time = GetDateHelper.GetCurrentMonth(Clock);
                     break;
-                case 3//年
-                    :
-
+                case 3: //年
                     time = GetDateHelper.GetCurrentYear(Clock);
                     break;
             }
@@ -144,8 +139,7 @@ namespace Jalrinix.StandardWork.Exec.OpenData
 
             foreach (var item in finalData)
             {
-                WorkResultWithStatisticDto workResultDto=null;
-                 workResultDto = result.FirstOrDefault(x => x.Result.Id == item.Result.Id);
+                var workResultDto = result.FirstOrDefault(x => x.Result.Id == item.Result.Id);
 
                 if (workResultDto == null)
                 {

@@ -102,8 +102,7 @@ public class WorkAuditAppService : ExecAppService, IWorkAuditAppService
 
                 var workAudit = new WorkAudit(GuidGenerator.Create(), id, auditor, input.OnTimeStars, input.TimeStars,
                     input.QualityStars, input.InfoStars, input.ComplexStars, input.Department, input.Remark,CurrentUser.TenantId);
-                var w =await _workAuditManager.CreateAsync(workAudit);
-                list.Add(w);
+                list.Add(await _workAuditManager.CreateAsync(workAudit));
                 await uow.SaveChangesAsync();
                 var isCompleteAudit = await WorkAuditHelper.IsAuditCompletedAsync(id, auditor);
 
@@ -194,8 +193,7 @@ public class WorkAuditAppService : ExecAppService, IWorkAuditAppService
 
         foreach (var item in result)
         {
-            var query = auditResult.FirstOrDefault(x => x.UserId == item.Auditor.Id);
-            item.AuditResult = query;
+            item.AuditResult = auditResult.FirstOrDefault(x => x.UserId == item.Auditor.Id);
         }
 
         var comprehensiveResult = auditResult.FirstOrDefault(x => x.Comprehensive);

@@ -313,7 +313,6 @@ namespace Jalrinix.StandardWork.Exec.AppServices.DeviceInspectResults
             var firstResult = entities.FirstOrDefault();
             var statistics = await _deviceResultStatisticsRepository.GetByWorkResultIdentityAsync(firstResult.WorkResultIdentity);
             var statisticsItems = await _deviceStatisticsRepository.GetListAsync(entities.Select(x => x.DeviceId).ToArray());
-            var workId = firstResult.WorkId;
             var workVersion = firstResult.WorkVersion;
             var groupQuery = (await _workTaskGroups.GetQueryableAsync()).Where(x => x.WorkId == firstResult.WorkId && x.WorkVersion == workVersion);
             var groups = await groupQuery.ToDynamicListAsync<WorkTaskGroup>();

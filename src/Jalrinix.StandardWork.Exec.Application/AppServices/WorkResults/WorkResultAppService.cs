@@ -215,10 +215,8 @@ namespace Jalrinix.StandardWork.Exec.AppServices.WorkResults
             using (var unitOfWork = UnitOfWorkManager.Begin(
                 requiresNew: true , isTransactional: false))
             {
-                string version = "";
                 var workInfo =  await _workRepository.GetAsync(input.WorkId);
-                string versionstr = workInfo?.CurrentVersion.Version;
-                version = versionstr ;
+                string version = workInfo?.CurrentVersion.Version;
                 //节点工作版本号
                 
                 if (input.WorkflowId!=null)
@@ -299,7 +297,7 @@ namespace Jalrinix.StandardWork.Exec.AppServices.WorkResults
 
             if (result.WorkExecStatus == Exec.WorkResults.WorkflowStatus.Test)
             {
-                var dat = await _backgroundJobManager.EnqueueAsync(new WorkResultWorkFlowJobsArgs()
+                await _backgroundJobManager.EnqueueAsync(new WorkResultWorkFlowJobsArgs()
                      {
                          TenantId = CurrentTenant.Id,
                          WorkResultId = result.Id
